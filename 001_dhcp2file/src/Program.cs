@@ -405,6 +405,19 @@ namespace dhcp2file
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    public struct DHCP_HOST_INFO
+    {
+        //The IP address of the DHCP server.
+        public uint IpAddress;
+        //The NetBIOS name of the DHCP server.
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string NetBiosName;
+        //The host name of the DHCP server.
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string HostName;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
     public struct DHCP_CLIENT_INFO_ARRAY
     {
         //The number of elements in the array.
