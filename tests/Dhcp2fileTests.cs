@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Xunit;
 
 namespace Tests
@@ -9,13 +10,18 @@ namespace Tests
         static readonly string NL = Environment.NewLine;
 
         [Fact]
-        public void FewerThanThreeArgumentsPrintUsage()
+        public void BadArgumentsPrintUsageOrTheParseError()
         {
             string output;
             int code = Programs.Run("dhcp2file.exe", Programs.WriteSettings(9, ""), "127.0.0.1 127.0.0.0", out output);
 
             Assert.Equal(1, code);
             Assert.Equal(Programs.Resource("dhcp2file", "Usage") + NL, output);
+
+            code = Programs.Run("dhcp2file.exe", Programs.WriteSettings(9, ""), "127.0.0.1 subnet list.txt", out output);
+
+            Assert.Equal(1, code);
+            Assert.Equal(Assert.Throws<FormatException>(() => IPAddress.Parse("subnet")).Message + NL, output);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 
 namespace Tests
@@ -13,6 +14,12 @@ namespace Tests
     static class Programs
     {
         public static readonly string BinDir = Path.GetDirectoryName(typeof(Programs).Assembly.Location);
+
+        /// <summary>
+        /// The broadcast address of the loopback network: sending to it needs the broadcast
+        /// option, as 255.255.255.255 does, and the packet stays on this machine.
+        /// </summary>
+        public static readonly IPAddress LoopbackBroadcast = IPAddress.Parse("127.255.255.255");
 
         /// <summary>
         /// Writes a Mono registry folder holding the shared settings key with the given values

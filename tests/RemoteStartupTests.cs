@@ -41,24 +41,25 @@ namespace Tests
             string list = Path.GetTempFileName();
             File.WriteAllText(list,
                 "#00-00-00-00-00-01\tpc1\n" +
-                "000000000002\tpc2\n" +
+                "000000000002 pc2\n" +
                 "  00-00-00-00-00-03\tPC-Office\n" +
                 "00-00-00-00-00-04\tpc4\n");
             var service = new RemoteStartup();
             Programs.Set(Service, service, "strMacFilePath", list);
 
-            Assert.Equal("00-00-00-00-00-03", Programs.Call(Service, service, "GetMacAddress", "pc"));
+            Assert.Equal("000000000002", Programs.Call(Service, service, "GetMacAddress", "pc"));
+            Assert.Equal("00-00-00-00-00-03", Programs.Call(Service, service, "GetMacAddress", "pc-o"));
             Assert.Equal(102, Code(() => Programs.Call(Service, service, "GetMacAddress", "laptop")));
         }
 
         [Fact]
-        public void SendMagicPacketDeliversToTheListenerAndRefusesBadMacs()
+        public void SendMagicPacketDeliversToTheBroadcastListenerAndRefusesBadMacs()
         {
-            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var listener = new UdpClient(new IPEndPoint(Programs.LoopbackBroadcast, 0)))
             {
                 listener.Client.ReceiveTimeout = 5000;
                 var service = new RemoteStartup();
-                Programs.Set(Service, service, "wolIPAddr", new List<IPAddress> { IPAddress.Loopback });
+                Programs.Set(Service, service, "wolIPAddr", new List<IPAddress> { Programs.LoopbackBroadcast });
                 Programs.Set(Service, service, "wolPortAddr", ((IPEndPoint)listener.Client.LocalEndPoint).Port);
 
                 Assert.Equal(102, Programs.Call(Service, service, "SendMagicPacket", "00-11-22-33-44-55"));

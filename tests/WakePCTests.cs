@@ -37,13 +37,13 @@ namespace Tests
         }
 
         [Fact]
-        public void MagicPacketGoesToEveryConfiguredAddress()
+        public void MagicPacketGoesToEveryConfiguredAddressBroadcastsIncluded()
         {
-            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Any, 0)))
             {
                 listener.Client.ReceiveTimeout = 5000;
                 Programs.Set(Program, null, "wolPortAddr", ((IPEndPoint)listener.Client.LocalEndPoint).Port);
-                Programs.Set(Program, null, "wolIPAddr", new List<IPAddress> { IPAddress.Loopback, IPAddress.Loopback });
+                Programs.Set(Program, null, "wolIPAddr", new List<IPAddress> { IPAddress.Loopback, Programs.LoopbackBroadcast });
 
                 Assert.Equal(204, Programs.Call(Program, null, "SendMagicPacket", "00:1a-2B.3c4d5E"));
 

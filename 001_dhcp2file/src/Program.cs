@@ -41,7 +41,6 @@ namespace dhcp2file
 
             string serverip = args[0];
             string ipaddr = args[2];
-            uint subnet = StringIPAddressToUInt32(args[1]);
 
             uint result = 0;
 
@@ -55,6 +54,8 @@ namespace dhcp2file
 
             try
             {
+                uint subnet = StringIPAddressToUInt32(args[1]);
+
                 // Each line is a MAC, then a space or tab, then a name. A missing file simply
                 // starts with an empty table.
                 if (File.Exists(ipaddr))
@@ -63,22 +64,18 @@ namespace dhcp2file
                     while (!sr.EndOfStream)
                     {
                         string tmp = sr.ReadLine().Trim();
-                        // Lines starting with # and lines shorter than 20 characters are skipped.
-                        // A 17-character MAC, a separator and a name of at least two characters
-                        // just reach that length.
-                        if (!tmp.StartsWith("#") && (tmp.Length >= 20))
+                        // Lines starting with # and lines shorter than the 17-character MAC are
+                        // skipped. A line written for a client with a short or empty name is kept,
+                        // so its MAC is not appended again.
+                        if (!tmp.StartsWith("#") && (tmp.Length >= 17))
                         {
                             // The split is limited to two parts, so a host name that contains
                             // spaces stays whole.
                             string[] c = tmp.Split(separators, 2);
-                            if (c.Length >= 2)
+                            // When a MAC appears more than once in the file, the first entry wins.
+                            if (!table.ContainsKey(c[0]))
                             {
-                                // When a MAC appears more than once in the file, the first entry
-                                // wins.
-                                if (!table.ContainsKey(c[0]))
-                                {
-                                    table.Add(c[0], c[1]);
-                                }
+                                table.Add(c[0], c.Length >= 2 ? c[1] : "");
                             }
                         }
                     }
@@ -135,74 +132,78 @@ namespace dhcp2file
                     }
                 }
 
-                // A single call with ResumeHandle 0 reads from the start, with a preferred buffer
-                // of 0x10000 bytes. Any result other than success, including ERROR_MORE_DATA, ends
-                // the run with exit code 2 and writes nothing.
-                result = DhcpEnumSubnetClients(serverip, subnet, ref ResumeHandle, 0x10000, out ClientInfo, ref ElementsRead, ref ElementsTotal);
-
-                if (result != W32Result.ERROR_SUCCESS)
+                // The first call with ResumeHandle 0 reads from the start, with a preferred buffer
+                // of 0x10000 bytes. ERROR_MORE_DATA returns one batch and asks for another call with
+                // the updated ResumeHandle; the last batch comes with success. Any other result
+                // ends the run with exit code 2.
+                do
                 {
-                    Console.WriteLine(W32Result.GetErrorName(result));
-                    Environment.ExitCode = 2;
-                    return;
-                }
+                    result = DhcpEnumSubnetClients(serverip, subnet, ref ResumeHandle, 0x10000, out ClientInfo, ref ElementsRead, ref ElementsTotal);
 
-                // An empty subnet gives exit code 3 and leaves the file untouched.
-                if (ElementsRead == 0)
-                {
-                    Console.WriteLine(dhcp2file.Properties.Resources.ErrorNoCl);
-                    Environment.ExitCode = 3;
-                    return;
-                }
-
-                DHCP_CLIENT_INFO_ARRAY infoArray = (DHCP_CLIENT_INFO_ARRAY)Marshal.PtrToStructure(ClientInfo, typeof(DHCP_CLIENT_INFO_ARRAY));
-                int size = (int)infoArray.NumElements;
-                IntPtr[] hres = new IntPtr[size];
-                // Clients points to an array of pointers, one per DHCP_CLIENT_INFO. The pointers
-                // are copied out first and each structure is marshalled afterwards.
-                IntPtr iPtr = infoArray.Clients;
-
-                for (int i = 0; i < size; i++)
-                {
-                    hres[i] = Marshal.ReadIntPtr(iPtr);
-                    iPtr = IntPtr.Add(iPtr, Marshal.SizeOf(typeof(IntPtr)));
-                }
-
-                // The file is opened in append mode and created if it does not exist. Existing
-                // lines are never rewritten.
-                StreamWriter sw = new StreamWriter(ipaddr, true);
-
-                for (int i = 0; i < size; i++)
-                {
-                    var obj = Marshal.PtrToStructure(hres[i], typeof(DHCP_CLIENT_INFO));
-                    var item = (DHCP_CLIENT_INFO)obj;
-
-                    var res = UInt32IPAddressToString(item.ClientIpAddress);
-                    var client = item.ClientName;
-
-                    // Only the first six bytes are formatted, as lowercase hex separated by
-                    // dashes. This is the same form the file keys take, so a MAC written by an
-                    // earlier run is recognised. Dictionary keys are case-sensitive, so an
-                    // uppercase MAC typed into the file by hand would not match.
-                    string mac = string.Format("{0:x2}-{1:x2}-{2:x2}-{3:x2}-{4:x2}-{5:x2}",
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 0),
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 1),
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 2),
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 3),
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 4),
-                        Marshal.ReadByte(item.ClientHardwareAddress.Data, 5)
-                        );
-
-                    // The table holds both the file's entries and the entries added in this run,
-                    // so a MAC repeated within one enumeration is also written only once.
-                    if (!table.ContainsKey(mac))
+                    if ((result != W32Result.ERROR_SUCCESS) && (result != W32Result.ERROR_MORE_DATA))
                     {
-                        table.Add(mac, client);
-                        sw.WriteLine(mac + "\t" + client);
+                        Console.WriteLine(W32Result.GetErrorName(result));
+                        Environment.ExitCode = 2;
+                        return;
                     }
-                }
 
-                sw.Close();
+                    // An empty subnet gives exit code 3 and leaves the file untouched.
+                    if (ElementsRead == 0)
+                    {
+                        Console.WriteLine(dhcp2file.Properties.Resources.ErrorNoCl);
+                        Environment.ExitCode = 3;
+                        return;
+                    }
+
+                    DHCP_CLIENT_INFO_ARRAY infoArray = (DHCP_CLIENT_INFO_ARRAY)Marshal.PtrToStructure(ClientInfo, typeof(DHCP_CLIENT_INFO_ARRAY));
+                    int size = (int)infoArray.NumElements;
+                    IntPtr[] hres = new IntPtr[size];
+                    // Clients points to an array of pointers, one per DHCP_CLIENT_INFO. The pointers
+                    // are copied out first and each structure is marshalled afterwards.
+                    IntPtr iPtr = infoArray.Clients;
+
+                    for (int i = 0; i < size; i++)
+                    {
+                        hres[i] = Marshal.ReadIntPtr(iPtr);
+                        iPtr = IntPtr.Add(iPtr, Marshal.SizeOf(typeof(IntPtr)));
+                    }
+
+                    // The file is opened in append mode and created if it does not exist. Existing
+                    // lines are never rewritten.
+                    StreamWriter sw = new StreamWriter(ipaddr, true);
+
+                    for (int i = 0; i < size; i++)
+                    {
+                        var obj = Marshal.PtrToStructure(hres[i], typeof(DHCP_CLIENT_INFO));
+                        var item = (DHCP_CLIENT_INFO)obj;
+
+                        var res = UInt32IPAddressToString(item.ClientIpAddress);
+                        var client = item.ClientName;
+
+                        // Only the first six bytes are formatted, as lowercase hex separated by
+                        // dashes. This is the same form the file keys take, so a MAC written by an
+                        // earlier run is recognised. Dictionary keys are case-sensitive, so an
+                        // uppercase MAC typed into the file by hand would not match.
+                        string mac = string.Format("{0:x2}-{1:x2}-{2:x2}-{3:x2}-{4:x2}-{5:x2}",
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 0),
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 1),
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 2),
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 3),
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 4),
+                            Marshal.ReadByte(item.ClientHardwareAddress.Data, 5)
+                            );
+
+                        // The table holds both the file's entries and the entries added in this run,
+                        // so a MAC repeated within one enumeration is also written only once.
+                        if (!table.ContainsKey(mac))
+                        {
+                            table.Add(mac, client);
+                            sw.WriteLine(mac + "\t" + client);
+                        }
+                    }
+
+                    sw.Close();
+                } while (result == W32Result.ERROR_MORE_DATA);
             }
             catch (Exception err)
             {

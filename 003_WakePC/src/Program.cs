@@ -74,6 +74,8 @@ namespace WakePC
             {
                 endPoint = new IPEndPoint(wolIP, wolPortAddr);
                 socket = new Socket(endPoint.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                // Needed to send to a broadcast address such as the default 255.255.255.255.
+                socket.EnableBroadcast = true;
                 try
                 {
                     socket.Connect(endPoint);
@@ -209,9 +211,9 @@ namespace WakePC
                     while (!readfile.EndOfStream)
                     {
                         string line = readfile.ReadLine().TrimStart(ifsplit);
-                        // Lines shorter than 20 characters are skipped, along with comment lines.
+                        // Lines shorter than 14 characters are skipped, along with comment lines.
                         // Such a line cannot hold 12 hex digits, a separator and a name.
-                        if (line.StartsWith("#") || (line.Length < 20))
+                        if (line.StartsWith("#") || (line.Length < 14))
                         {
                             continue;
                         }

@@ -129,6 +129,8 @@ namespace RemoteStartup2012
             {
                 iep = new IPEndPoint(ip, wolPortAddr);
                 sck = new Socket(iep.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
+                // Needed to send to a broadcast address such as the default 255.255.255.255.
+                sck.EnableBroadcast = true;
                 try
                 {
                     sck.Connect(iep);
@@ -158,9 +160,9 @@ namespace RemoteStartup2012
             {
                 strLine = sr.ReadLine();
                 strLine = strLine.TrimStart(new char[] { ' ', '\t' });
-                // Lines starting with '#' are comments, and lines shorter than 20 characters are
-                // skipped as too short to hold an address and a name.
-                if (!strLine.StartsWith("#") && strLine.Length >= 20)
+                // Lines starting with '#' are comments, and lines shorter than 14 characters are
+                // skipped as too short to hold 12 hex digits, a separator and a name.
+                if (!strLine.StartsWith("#") && strLine.Length >= 14)
                 {
                     // Splits only at the first space or tab, so the host name part may itself
                     // contain blanks.
