@@ -12,13 +12,14 @@ namespace Tests
         [Fact]
         public void BadArgumentsPrintUsageOrTheParseError()
         {
+            string settings = Programs.WriteSettings(9, "");
             string output;
-            int code = Programs.Run("dhcp2file.exe", Programs.WriteSettings(9, ""), "127.0.0.1 127.0.0.0", out output);
+            int code = Programs.Run("dhcp2file.exe", settings, "127.0.0.1 127.0.0.0", out output);
 
             Assert.Equal(1, code);
             Assert.Equal(Programs.Resource("dhcp2file", "Usage") + NL, output);
 
-            code = Programs.Run("dhcp2file.exe", Programs.WriteSettings(9, ""), "127.0.0.1 subnet list.txt", out output);
+            code = Programs.Run("dhcp2file.exe", settings, "127.0.0.1 subnet list.txt", out output);
 
             Assert.Equal(1, code);
             Assert.Equal(Assert.Throws<FormatException>(() => IPAddress.Parse("subnet")).Message + NL, output);
