@@ -82,7 +82,7 @@ namespace RemoteStartup2012
         private byte[] Mac2Byte(string strMacAddress)
         {
             string tmpStrHex;
-            byte[] bMacAddress = new byte[6];
+            byte[] bMacAddress = new byte[BYTELENGHT];
             // Drops every separator, so "00-1A-2B-3C-4D-5E" and "001a.2b3c.4d5e" both reduce to 12
             // hex digits.
             tmpStrHex = Regex.Replace(strMacAddress, "[^0-9A-Fa-f]", "");
@@ -102,13 +102,13 @@ namespace RemoteStartup2012
             // 6 header bytes plus 16 copies of the 6-byte address give 6 + 6 * 16 = 102 bytes.
             byte[] pkt = new byte[HEADER + BYTELENGHT * MAGICPACKETLENGTH];
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < HEADER; i++)
                 pkt[i] = Byte.Parse("FF", System.Globalization.NumberStyles.HexNumber);
 
             // Copy i of the address starts at offset 6 + i * 6, for example copy 15 at offset 96.
-            for (int i = 0; i < 16; i++)
-                for (int j = 0; j < 6; j++)
-                    pkt[i * 6 + j + 6] = bMacAddress[j];
+            for (int i = 0; i < MAGICPACKETLENGTH; i++)
+                for (int j = 0; j < BYTELENGHT; j++)
+                    pkt[i * BYTELENGHT + j + HEADER] = bMacAddress[j];
 
             return pkt;
         }
