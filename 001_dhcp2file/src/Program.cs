@@ -40,7 +40,7 @@ namespace dhcp2file
             }
 
             string serverip = args[0];
-            string ipaddr = args[2];
+            string listfile = args[2];
 
             uint result = 0;
 
@@ -58,9 +58,9 @@ namespace dhcp2file
 
                 // Each line is a MAC, then a space or tab, then a name. A missing file simply
                 // starts with an empty table.
-                if (File.Exists(ipaddr))
+                if (File.Exists(listfile))
                 {
-                    StreamReader sr = new StreamReader(ipaddr);
+                    StreamReader sr = new StreamReader(listfile);
                     while (!sr.EndOfStream)
                     {
                         string tmp = sr.ReadLine().Trim();
@@ -157,25 +157,24 @@ namespace dhcp2file
 
                     DHCP_CLIENT_INFO_ARRAY infoArray = (DHCP_CLIENT_INFO_ARRAY)Marshal.PtrToStructure(ClientInfo, typeof(DHCP_CLIENT_INFO_ARRAY));
                     int size = (int)infoArray.NumElements;
-                    IntPtr[] hres = new IntPtr[size];
+                    IntPtr[] clientPointers = new IntPtr[size];
                     // Clients points to an array of pointers, one per DHCP_CLIENT_INFO. The pointers
                     // are copied out first and each structure is marshalled afterwards.
                     IntPtr iPtr = infoArray.Clients;
 
                     for (int i = 0; i < size; i++)
                     {
-                        hres[i] = Marshal.ReadIntPtr(iPtr);
+                        clientPointers[i] = Marshal.ReadIntPtr(iPtr);
                         iPtr = IntPtr.Add(iPtr, Marshal.SizeOf(typeof(IntPtr)));
                     }
 
                     // The file is opened in append mode and created if it does not exist. Existing
                     // lines are never rewritten.
-                    StreamWriter sw = new StreamWriter(ipaddr, true);
+                    StreamWriter sw = new StreamWriter(listfile, true);
 
                     for (int i = 0; i < size; i++)
                     {
-                        var obj = Marshal.PtrToStructure(hres[i], typeof(DHCP_CLIENT_INFO));
-                        var item = (DHCP_CLIENT_INFO)obj;
+                        var item = (DHCP_CLIENT_INFO)Marshal.PtrToStructure(clientPointers[i], typeof(DHCP_CLIENT_INFO));
 
                         var res = UInt32IPAddressToString(item.ClientIpAddress);
                         var client = item.ClientName;
@@ -249,7 +248,7 @@ namespace dhcp2file
 
         static string UInt32IPAddressToString(uint ipAddress)
         {
-            IPAddress i = new IPAddress((long)ipAddress);
+            IPAddress i = new IPAddress(ipAddress);
             String s = i.ToString();
             String[] p = s.Split('.');
             return p[3] + "." + p[2] + "." + p[1] + "." + p[0];
